@@ -12,7 +12,9 @@ namespace Plugin.Sdk.Services
         public BaseConfigurationService()
         {
             _watcher = new FileSystemWatcher(Path.GetDirectoryName(_path), Path.GetFileName(_path)) { EnableRaisingEvents = true };
-            Changed = Observable.FromEventPattern<FileSystemEventArgs>(_watcher, nameof(_watcher.Changed))
+            Changed = new[] { nameof(_watcher.Changed), nameof(_watcher.Created), nameof(_watcher.Renamed) }
+                .Select(name => Observable.FromEventPattern<FileSystemEventArgs>(_watcher, name))
+                .Merge()
                 .Throttle(TimeSpan.FromMilliseconds(500))
                 .Select(_ => Get())
                 .Retry();
