@@ -360,7 +360,7 @@ namespace Plugin.App.Workers
 
                 _logger.Information($"На терминале был создан заказ №{order.Number} от доставки {order.OriginName}");
 
-                if (_deletedOrders.Any(q => q.Equals(args.Entity.Id)) &&
+                if (_deletedOrders.Any(q => q.Equals(args.Entity.Id)) ||
                     !_deliverySource.Contains(order.OriginName, StringComparer.CurrentCultureIgnoreCase))
                 {
                     return;
