@@ -22,7 +22,6 @@ namespace Client.MasterDelivery.Interfaces
 
 namespace Client.MasterDelivery
 {
-    /// <summary>REST and JSON client of the Master Delivery service at configuration.Server.</summary>
     public class MasterDeliveryClient : Interfaces.IMasterDeliveryClient
     {
         private readonly HttpClient _httpClient;
@@ -45,7 +44,6 @@ namespace Client.MasterDelivery
         public bool CancelOrder(string orderId, CancelCode code, string comment) =>
             Send<object>(HttpMethod.Post, $"orders/{orderId}/cancel", new { code, comment }) != null;
 
-        /// <summary>The answer's JSON as T, or default when the server has no such place or order.</summary>
         private T Send<T>(HttpMethod method, string uri, object body = null)
         {
             using var request = new HttpRequestMessage(method, uri);

@@ -36,10 +36,9 @@ while (Console.ReadLine() is { } line)
             case "list":
                 foreach (DeliveryOrder o in front.GetDeliveryOrders(true))
                 {
-                    Console.WriteLine($"№{o.Number} {o.OriginName} {o.DeliveryStatus}; комментарий: {o.Comment}; проблема: {o.IsProblem} {o.ProblemComment}; " +
-                        $"курьер: {o.Courier?.Name}; подтвержден: {o.ConfirmTime}; доставлен: {o.ActualDeliverTime}; отмена: {o.CancelCause?.Name} {o.CancelComment}\n" +
-                        $"  блюда: {string.Join(", ", o.Items.Select(i => $"{i.Name} (напечатано: {i.PrintTime:T}, удалено: {i.Deleted})"))}\n" +
-                        $"  MasterDelivery: {o.ExternalData.GetValueOrDefault("MasterDelivery")}");
+                    Console.WriteLine($"№{o.Number} {o.OriginName} {o.DeliveryStatus}, {o.Comment}, проблема: {o.IsProblem} {o.ProblemComment}, курьер: {o.Courier?.Name}, " +
+                        $"подтвержден: {o.ConfirmTime:T}, доставлен: {o.ActualDeliverTime:T}, отмена: {o.CancelCause?.Name} {o.CancelComment}\n  " +
+                        string.Join(", ", o.Items.Select(i => $"{i.Name} {i.PrintTime:T}{(i.Deleted ? " удалено" : "")}")) + $"\n  {o.ExternalData.GetValueOrDefault("MasterDelivery")}");
                 }
                 break;
             case "restart":

@@ -7,12 +7,10 @@ using Resto.Front.Api.Editors;
 
 namespace Resto.Front.Api
 {
-    /// <summary>The type that the front creates to start a plug-in and disposes to stop it.</summary>
     public interface IFrontPlugin : IDisposable
     {
     }
 
-    /// <summary>What the front hands to its plug-ins; the front sets it.</summary>
     public static class PluginContext
     {
         public static IOperationService Operations { get; set; }

@@ -3,11 +3,7 @@ using Resto.Front.Api.Data.Brd;
 
 namespace Resto.Front.Api.Data.Common
 {
-    public enum EntityEventType
-    {
-        Created,
-        Updated
-    }
+    public enum EntityEventType { Created, Updated }
 
     public record EntityChangedEventArgs<T>(EntityEventType EventType, T Entity);
 }
@@ -21,11 +17,7 @@ namespace Resto.Front.Api.Data.Security
 
 namespace Resto.Front.Api.Data.Brd
 {
-    public enum WriteoffType
-    {
-        None,
-        StoreDebit
-    }
+    public enum WriteoffType { None, StoreDebit }
 
     public interface IUser
     {
@@ -59,21 +51,9 @@ namespace Resto.Front.Api.Data.Brd
 
 namespace Resto.Front.Api.Data.Orders
 {
-    public enum DeliveryStatus
-    {
-        NEW,
-        NOT_SENDED,
-        ON_WAY,
-        DELIVERED,
-        CANCELLED,
-        DELETED
-    }
+    public enum DeliveryStatus { NEW, NOT_SENDED, ON_WAY, DELIVERED, CANCELLED, DELETED }
 
-    public enum PaymentStatus
-    {
-        New,
-        Processed
-    }
+    public enum PaymentStatus { New, Processed }
 
     public interface IPayment
     {

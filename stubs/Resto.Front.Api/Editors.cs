@@ -1,4 +1,4 @@
-// Stand-in for iikoFront's plug-in API (Resto.Front.Api.Editors, .Helpers, .Extensions): the edit session, and the in-memory front's own of it that records the changes.
+// Stand-in for iikoFront's plug-in API (Resto.Front.Api.Editors, .Helpers, .Extensions), with the in-memory front's edit session.
 using Resto.Front.Api.Data.Brd;
 using Resto.Front.Api.Data.Orders;
 using Resto.Front.Api.Helpers;
@@ -57,7 +57,6 @@ namespace Resto.Front.Api.Extensions
 {
     public static class DeliveryOrderExtensions
     {
-        /// <summary>The order's items not yet printed and not deleted.</summary>
         public static List<IOrderItem> GetOrderCookingItems(this IDeliveryOrder order) =>
             order.Items.Where(item => !item.PrintTime.HasValue && !item.Deleted).ToList();
     }

@@ -13,9 +13,7 @@ namespace Resto.Front.Api
 {
     public class InMemoryFront : IOperationService, INotificationService
     {
-        private class Credentials : ICredentials
-        {
-        }
+        private record Credentials : ICredentials;
 
         private readonly List<DeliveryOrder> _orders = new();
         private readonly Subject<EntityChangedEventArgs<IDeliveryOrder>> _changes = new();
@@ -51,7 +49,6 @@ namespace Resto.Front.Api
         public void DeleteDeliveryOrder(IDeliveryOrder order, string comment) =>
             Change(order, o => (o.DeliveryStatus, o.CancelComment) = (DeliveryStatus.DELETED, comment));
 
-        /// <summary>Applies a change to the stored order and tells of it.</summary>
         private void Change(IDeliveryOrder order, Action<DeliveryOrder> change)
         {
             lock (_orders)

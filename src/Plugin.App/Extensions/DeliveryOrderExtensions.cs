@@ -24,7 +24,6 @@ namespace Plugin.App.Extensions
         public static IUser GetCourier(this IOperationService operationService, IAppCache cache) =>
             cache.GetOrAdd("Courier", () => operationService.GetCouriers().First());
 
-        /// <summary>The front's cause for a delivery cancelled in Master Delivery.</summary>
         public static IDeliveryCancelCause GetCancelCause(this IOperationService operationService, IAppCache cache) =>
             cache.GetOrAdd("CancelCause", () => operationService.GetDeliveryCancelCauses().First());
     }

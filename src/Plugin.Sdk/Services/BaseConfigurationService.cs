@@ -20,7 +20,6 @@ namespace Plugin.Sdk.Services
                 .Retry();
         }
 
-        /// <summary>The settings again, each time their file is written.</summary>
         public IObservable<T> Changed { get; }
 
         public T Get() => File.ReadAllText(_path).GetObjectFromJson<T>();
