@@ -3,7 +3,6 @@ using Newtonsoft.Json;
 
 namespace Plugin.Sdk.Attributes
 {
-    /// <summary>The plug-in creates a worker marked so as it starts.</summary>
     [AttributeUsage(AttributeTargets.Class)]
     public class PrecreationAttribute : Attribute
     {

@@ -8,7 +8,6 @@ namespace MasterDelivery
     {
         public static void Main(string[] args) => Create(args).Run();
 
-        /// <summary>The places that it serves are its settings' "Places": restaurant id to place id.</summary>
         public static WebApplication Create(string[] args)
         {
             var app = WebApplication.Create(args);

@@ -19,7 +19,6 @@ namespace Resto.Front.Api.Editors
 
 namespace Resto.Front.Api.Editors.Stubs
 {
-    /// <summary>Records the changes of an edit session; the front applies them on SubmitChanges.</summary>
     public class EditSession : IEditSession
     {
         public List<(IDeliveryOrder Order, Action<DeliveryOrder> Change)> Changes { get; } = new();

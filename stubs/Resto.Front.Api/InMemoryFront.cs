@@ -28,7 +28,6 @@ namespace Resto.Front.Api
         public List<IDeliveryCancelCause> CancelCauses { get; } = new();
         public List<IRemovalType> RemovalTypes { get; } = new();
 
-        /// <summary>Raised on the front's own event thread.</summary>
         public IObservable<EntityChangedEventArgs<IDeliveryOrder>> DeliveryOrderChanged { get; }
 
         public DeliveryOrder CreateDeliveryOrder(string origin, string phone, string address, IReadOnlyList<IOrderItem> items, params IPayment[] payments)

@@ -37,10 +37,11 @@ namespace Plugin.App.Tests
             return server;
         }
 
-        public static void UseServer(WebApplication server)
+        public static void UseServer(WebApplication server, bool withDeliverySources = true)
         {
             var settings = JObject.Parse(File.ReadAllText(SettingsPath));
             settings["Server"] = server.Urls.First();
+            settings["DeliverySources"] = withDeliverySources ? new JArray("Site") : null;
             File.WriteAllText(SettingsPath, settings.ToString());
         }
 
@@ -154,18 +155,24 @@ namespace Plugin.App.Tests
         }
 
         [Fact]
-        public void DeletedOrder_IsCancelledInMasterDeliveryWithTheDeleteComment()
+        public void DeletedOrder_IsCancelledInMasterDeliveryWithTheDeleteComment_AlsoWhilePluginStopped()
         {
             var order = Create("Site", false);
+            var offline = Create("Site", false);
             var id = SentId(order);
+            var offlineId = SentId(offline);
+            _fixture.FrontPlugin.Dispose();
+            _fixture.Front.DeleteDeliveryOrder(offline, "Дубль");
+            _fixture.FrontPlugin = new MasterDeliveryPlugin();
             _fixture.Front.DeleteDeliveryOrder(order, "Гость не отвечает");
-            WaitFor(() => order.ExternalData.Count == 0);
+            WaitFor(() => order.ExternalData.Count + offline.ExternalData.Count == 0);
+            Assert.Equal("RESTORAN_CANCELED", (string)ServerOrder(offlineId)["status"]);
             Assert.Equal("RESTORAN_CANCELED", (string)ServerOrder(id)["status"]);
             Assert.Equal("Гость не отвечает", (string)ServerOrder(id)["cancelReason"]);
         }
 
         [Fact]
-        public void NewServerInSettings_TakesTheNextOrder_AndItsUnservedRestaurantMarksTheOrderProblem()
+        public void NewServerInSettings_TakesTheNextOrder_AndItsUnservedRestaurantMarksTheOrderProblem_AndStartWithoutSourcesSkipsIt()
         {
             var server = FrontFixture.StartServer();
             try
@@ -175,6 +182,13 @@ namespace Plugin.App.Tests
                 var order = Create("Site", false);
                 WaitFor(() => order.IsProblem);
                 Assert.StartsWith("Не удалось получить ID ресторана в Master Delivery", order.ProblemComment);
+
+                _fixture.FrontPlugin.Dispose();
+                FrontFixture.UseServer(_fixture.Server, false);
+                _fixture.FrontPlugin = new MasterDeliveryPlugin();
+                var skipped = Create("Site", false);
+                Thread.Sleep(35000);
+                Assert.False(skipped.IsProblem);
             }
             finally
             {

@@ -20,7 +20,6 @@ namespace Plugin.App.Extensions
                 .ToList()
         };
 
-        /// <summary>The front's courier that a sent delivery gets.</summary>
         public static IUser GetCourier(this IOperationService operationService, IAppCache cache) =>
             cache.GetOrAdd("Courier", () => operationService.GetCouriers().First());
 

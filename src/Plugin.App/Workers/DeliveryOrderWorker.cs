@@ -70,7 +70,7 @@ namespace Plugin.App.Workers
             _client = masterDeliveryClient;
             _cache = cache;
 
-            BindingOperations.EnableCollectionSynchronization(_deletedOrders, new object());
+            BindingOperations.EnableCollectionSynchronization(_deletedOrders, _deletedOrders);
 
             configurationService
                 .Changed
@@ -83,7 +83,7 @@ namespace Plugin.App.Workers
                 })
                 .DisposeWith(_disposable);
 
-            _deliverySource = configurationService.Get().DeliverySources;
+            _deliverySource = configurationService.Get().DeliverySources ?? new List<string>();
             _paymentTypes = configurationService.Get().PaymentTypes ?? new List<string>();
 
             _statusOrderHandlers = new Dictionary<StatusOrder, StatusOrderHandler>
@@ -101,7 +101,7 @@ namespace Plugin.App.Workers
             notificationService
                 .DeliveryOrderChanged
                 .Where(q => q.EventType == EntityEventType.Created)
-                .Throttle(TimeSpan.FromSeconds(30), (IScheduler)Scheduler.CurrentThread)
+                .Delay(TimeSpan.FromSeconds(30), (IScheduler)Scheduler.CurrentThread)
                 .Subscribe(CreateDeliveryOrder).DisposeWith(_disposable);
 
             notificationService
@@ -110,9 +110,12 @@ namespace Plugin.App.Workers
                 .Subscribe(args =>
                 {
                     _logger.Information($"Заказ №{args.Entity.Number}, был помечен как удаляемый");
-                    if (!_deletedOrders.Any(q => q.Equals(args.Entity.Id)))
+                    lock (_deletedOrders)
                     {
-                        _deletedOrders.Add(args.Entity.Id);
+                        if (!_deletedOrders.Any(q => q.Equals(args.Entity.Id)))
+                        {
+                            _deletedOrders.Add(args.Entity.Id);
+                        }
                     }
                 })
                 .DisposeWith(_disposable);
@@ -265,18 +268,21 @@ namespace Plugin.App.Workers
         {
             var ordersCanBeDeleted = new List<Guid>();
 
-            if (_deletedOrders.Any())
+            lock (_deletedOrders)
             {
-                foreach (var order in _deletedOrders)
+                if (_deletedOrders.Any())
                 {
-                    if (DeleteDeliveryOrder(order))
+                    foreach (var order in _deletedOrders)
                     {
-                        ordersCanBeDeleted.Add(order);
+                        if (DeleteDeliveryOrder(order))
+                        {
+                            ordersCanBeDeleted.Add(order);
+                        }
                     }
                 }
-            }
 
-            _deletedOrders.Remove(ordersCanBeDeleted);
+                _deletedOrders.Remove(ordersCanBeDeleted);
+            }
         }
 
         private void CheckOrder()
@@ -292,9 +298,12 @@ namespace Plugin.App.Workers
 
                         if (order.DeliveryStatus.Equals(DeliveryStatus.DELETED))
                         {
-                            if (!_deletedOrders.Any(q => q.Equals(order.Id)))
+                            lock (_deletedOrders)
                             {
-                                _deletedOrders.Add(order.Id);
+                                if (!_deletedOrders.Any(q => q.Equals(order.Id)))
+                                {
+                                    _deletedOrders.Add(order.Id);
+                                }
                             }
 
                             continue;
@@ -360,10 +369,13 @@ namespace Plugin.App.Workers
 
                 _logger.Information($"На терминале был создан заказ №{order.Number} от доставки {order.OriginName}");
 
-                if (_deletedOrders.Any(q => q.Equals(args.Entity.Id)) ||
-                    !_deliverySource.Contains(order.OriginName, StringComparer.CurrentCultureIgnoreCase))
+                lock (_deletedOrders)
                 {
-                    return;
+                    if (_deletedOrders.Any(q => q.Equals(args.Entity.Id)) ||
+                        !_deliverySource.Contains(order.OriginName, StringComparer.CurrentCultureIgnoreCase))
+                    {
+                        return;
+                    }
                 }
 
                 var mDOrder = order.ToMDOrder();
@@ -429,13 +441,16 @@ namespace Plugin.App.Workers
                         var info = _operationService.TryGetOrderExternalDataByKey(order, ExternalDataKey);
                         if (!string.IsNullOrEmpty(info))
                         {
-                            if (order.DeliveryStatus.Equals(DeliveryStatus.DELETED))
-                            {
-                                _deletedOrders.Add(order.Id);
-                                continue;
-                            }
                             var masterDeliveryOrder = info.GetObjectFromJson<MasterDeliveryOrder>();
                             _masterDeliveryOrders.Add(masterDeliveryOrder);
+                            if (order.DeliveryStatus.Equals(DeliveryStatus.DELETED))
+                            {
+                                lock (_deletedOrders)
+                                {
+                                    _deletedOrders.Add(order.Id);
+                                }
+                                continue;
+                            }
                         }
                     }
                     catch (Exception e)
