@@ -165,8 +165,8 @@ namespace Plugin.App.Workers
 
         private void PaymentError(MasterDeliveryOrder orderInfo, IDeliveryOrder order)
         {
-            var echangeInfo = _client.GetOrder(orderInfo.MasterDeliveryId);
-            OrderMarkProblem(echangeInfo.CancelReason, order);
+            var exchangeInfo = _client.GetOrder(orderInfo.MasterDeliveryId);
+            OrderMarkProblem(exchangeInfo.CancelReason, order);
             _logger?.Information("Заказ {0} был помечен проблемным из-за проблем с оплатой", order.Number);
         }
 
@@ -236,13 +236,13 @@ namespace Plugin.App.Workers
             var order = _operationService.GetDeliveryOrderById(orderId);
             try
             {
-                var getOrder = _masterDeliveryOrders
+                var orderInfo = _masterDeliveryOrders
                                    .FirstOrDefault(q => q.IikoDeliveryOrderId.Equals(order.Id)) ??
                                throw new ArgumentException($"Удаляемый заказ №{order.Number} не был найден в списке обрабатываемых службой заказах");
-                if (_client.CancelOrder(getOrder.MasterDeliveryId, CancelCode.T35136RESTORAN_CANCEL, order.CancelComment ?? "Unknown cancel comment"))
+                if (_client.CancelOrder(orderInfo.MasterDeliveryId, CancelCode.T35136RESTORAN_CANCEL, order.CancelComment ?? "Unknown cancel comment"))
                 {
-                    _masterDeliveryOrders.Remove(getOrder);
-                    Observable.Start(() => { RemoveInformation(getOrder.IikoDeliveryOrderId); });
+                    _masterDeliveryOrders.Remove(orderInfo);
+                    Observable.Start(() => { RemoveInformation(orderInfo.IikoDeliveryOrderId); });
                 }
 
                 return true;
