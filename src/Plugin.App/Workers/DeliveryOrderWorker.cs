@@ -101,7 +101,7 @@ namespace Plugin.App.Workers
             notificationService
                 .DeliveryOrderChanged
                 .Where(q => q.EventType == EntityEventType.Created)
-                .Delay(TimeSpan.FromSeconds(30), (IScheduler)Scheduler.CurrentThread)
+                .Delay(TimeSpan.FromSeconds(30), Scheduler.CurrentThread)
                 .Subscribe(CreateDeliveryOrder).DisposeWith(_disposable);
 
             notificationService
@@ -485,7 +485,6 @@ namespace Plugin.App.Workers
         {
             try
             {
-                const string key = ExternalDataKey;
                 var retryCount = 20;
                 var order = _operationService.GetDeliveryOrderById(orderId) ??
                     throw new ArgumentNullException("order", $"Не удалось получить заказ доставки с ID {orderId}");
@@ -494,9 +493,9 @@ namespace Plugin.App.Workers
                     .Retry(retryCount, (ex, i, context) => _logger.Information($"[{i}/{retryCount}] Попытка удалить информацию у заказа №{order.Number}"))
                     .Execute(() =>
                     {
-                        if (_operationService.TryGetOrderExternalDataByKey(order, key) != null)
+                        if (_operationService.TryGetOrderExternalDataByKey(order, ExternalDataKey) != null)
                         {
-                            _operationService.DeleteOrderExternalData(key, order, _credentials);
+                            _operationService.DeleteOrderExternalData(ExternalDataKey, order, _credentials);
                         }
                     });
             }
