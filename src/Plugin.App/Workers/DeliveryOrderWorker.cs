@@ -449,7 +449,6 @@ namespace Plugin.App.Workers
                                 {
                                     _deletedOrders.Add(order.Id);
                                 }
-                                continue;
                             }
                         }
                     }
